@@ -285,7 +285,7 @@ public partial class InGameMenu : Script
         float thresholdSq = 15f * 15f; // 15米平方
 
         // 遍历所有已启用的分组
-        foreach (var group in enabledGroups)
+        foreach (var group in enabledGroups.ToList())
         {
             if (!activeBlips.TryGetValue(group, out var blips)) continue;
 

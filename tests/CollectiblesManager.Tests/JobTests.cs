@@ -240,6 +240,27 @@ public class JobTests : IDisposable
     }
 
     [Fact]
+    public void J7_AutoRemoveOfGroupsLastBlipCompletesItAndKeepsTicking()
+    {
+        Start("[SETTINGS]\nAutoRemoveClose=True\n[COLLECTIBLES]\nEpsilon Tracts=True\nNuclear Waste=True\n" +
+              "[PROGRESS]\nEpsilon Tracts=1,2,3,4,5,6,7,8,9\n");
+        Game.Player.Character.Position = InGameMenu.EpsilonTracts[9];
+
+        _host.Tick(600);
+        Assert.Empty(Blips("Epsilon Tracts"));
+        Assert.Equal("1,2,3,4,5,6,7,8,9,10", Ini("PROGRESS", "Epsilon Tracts"));
+        Assert.Equal("False", Ini("COLLECTIBLES", "Epsilon Tracts"));
+
+        // Collectibles → Epsilon Tracts is greyed out
+        Press(Keys.F10, Keys.Enter, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Enter);
+        Assert.Equal("False", Ini("COLLECTIBLES", "Epsilon Tracts"));
+
+        Game.Player.Character.Position = InGameMenu.NuclearWastes[0];
+        _host.Tick(600);
+        Assert.Equal(29, Blips("Nuclear Waste").Length);
+    }
+
+    [Fact]
     public void J8_LiveWildlifeGetsOneBlipPerUncollectedSpeciesNearThePlayer()
     {
         Start("[COLLECTIBLES]\nWildlife Photographs=True\n[PROGRESS]\nWildlife Photographs=Pug\n");
