@@ -11,7 +11,7 @@ namespace LemonUI
 {
     public class ObjectPool
     {
-        // The keys pressed since the last Process, with the modifier keys held
+        // The keys pressed since the last Process
         internal static readonly Queue<Keys> PressedKeys = new Queue<Keys>();
         internal static readonly List<ObjectPool> Pools = new List<ObjectPool>();
         internal readonly List<NativeMenu> Menus = new List<NativeMenu>();
@@ -30,7 +30,7 @@ namespace LemonUI
         {
             while (PressedKeys.Count > 0)
             {
-                Keys key = PressedKeys.Dequeue() & Keys.KeyCode;
+                Keys key = PressedKeys.Dequeue();
                 foreach (var menu in Menus.Where(m => m.Visible).ToList())
                     menu.Press(key);
             }
@@ -62,21 +62,22 @@ namespace LemonUI.Menus
 
     public class NativeMenu
     {
+        private NativeMenu _parent;
+
         public NativeMenu(string title, string subtitle)
         {
             Title = title;
             Subtitle = subtitle;
         }
 
-        public string Title { get; }
-        public string Subtitle { get; }
+        internal string Title { get; }
+        internal string Subtitle { get; }
         public ScaledRectangle Banner { get; set; }
         public float Width { get; set; }
         public CountVisibility ItemCount { get; set; }
         public bool Visible { get; set; }
-        public List<NativeItem> Items { get; } = new List<NativeItem>();
-        public int SelectedIndex { get; private set; }
-        public NativeMenu Parent { get; private set; }
+        internal List<NativeItem> Items { get; } = new List<NativeItem>();
+        internal int SelectedIndex { get; private set; }
 
         public void Add(NativeItem item)
         {
@@ -86,7 +87,7 @@ namespace LemonUI.Menus
         public NativeSubmenuItem AddSubMenu(NativeMenu menu)
         {
             var item = new NativeSubmenuItem(menu, this);
-            menu.Parent = this;
+            menu._parent = this;
             Add(item);
             return item;
         }
@@ -108,7 +109,7 @@ namespace LemonUI.Menus
                 case Keys.Back:
                 case Keys.Escape:
                     Visible = false;
-                    if (Parent != null) Parent.Visible = true;
+                    if (_parent != null) _parent.Visible = true;
                     break;
             }
         }
@@ -119,12 +120,10 @@ namespace LemonUI.Menus
         public NativeItem(string title, string description, string altTitle)
         {
             Title = title;
-            Description = description;
             AltTitle = altTitle;
         }
 
         public string Title { get; set; }
-        public string Description { get; set; }
         public string AltTitle { get; set; }
         public bool Enabled { get; set; } = true;
         public event EventHandler Activated;

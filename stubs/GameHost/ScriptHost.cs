@@ -48,7 +48,7 @@ namespace GTA
                 var e = new KeyEventArgs(keyData);
                 foreach (var script in _scripts)
                     script.RaiseKeyDown(e);
-                ObjectPool.PressedKeys.Enqueue(keyData);
+                ObjectPool.PressedKeys.Enqueue(e.KeyCode);
                 Tick(0);
             }
             finally
