@@ -62,8 +62,6 @@ namespace LemonUI.Menus
 
     public class NativeMenu
     {
-        private NativeMenu _parent;
-
         public NativeMenu(string title, string subtitle)
         {
             Title = title;
@@ -78,6 +76,7 @@ namespace LemonUI.Menus
         public bool Visible { get; set; }
         internal List<NativeItem> Items { get; } = new List<NativeItem>();
         internal int SelectedIndex { get; private set; }
+        internal NativeMenu Parent { get; private set; }
 
         public void Add(NativeItem item)
         {
@@ -86,8 +85,8 @@ namespace LemonUI.Menus
 
         public NativeSubmenuItem AddSubMenu(NativeMenu menu)
         {
-            var item = new NativeSubmenuItem(menu, this);
-            menu._parent = this;
+            var item = new NativeSubmenuItem(menu);
+            menu.Parent = this;
             Add(item);
             return item;
         }
@@ -109,7 +108,7 @@ namespace LemonUI.Menus
                 case Keys.Back:
                 case Keys.Escape:
                     Visible = false;
-                    if (_parent != null) _parent.Visible = true;
+                    if (Parent != null) Parent.Visible = true;
                     break;
             }
         }
@@ -167,17 +166,15 @@ namespace LemonUI.Menus
     public class NativeSubmenuItem : NativeItem
     {
         private readonly NativeMenu _menu;
-        private readonly NativeMenu _parent;
 
-        internal NativeSubmenuItem(NativeMenu menu, NativeMenu parent) : base(menu.Subtitle, "", ">")
+        internal NativeSubmenuItem(NativeMenu menu) : base(menu.Subtitle, "", ">")
         {
             _menu = menu;
-            _parent = parent;
         }
 
         internal override void Activate()
         {
-            _parent.Visible = false;
+            _menu.Parent.Visible = false;
             _menu.Visible = true;
             base.Activate();
         }
