@@ -184,7 +184,6 @@ public partial class InGameMenu : Script
                     : (i + 1).ToString();
                 var chkItem = new NativeCheckboxItem(itemName, "", collected);
                 int index = i;
-                string group = type;
                 chkItem.CheckboxChanged += (s, e) =>
                 {
                     if (_ignoreCheckboxEvent) return;
@@ -192,9 +191,9 @@ public partial class InGameMenu : Script
                     if (System.Windows.Forms.Control.ModifierKeys == Keys.Shift)
                     {
                         for (int j = 0; j < index; j++)
-                            SetCollectibleState(group, j, chkItem.Checked, save: false);
+                            SetCollectibleState(type, j, chkItem.Checked, save: false);
                     }
-                    SetCollectibleState(group, index, chkItem.Checked, save: true);
+                    SetCollectibleState(type, index, chkItem.Checked, save: true);
                 };
                 typeMenu.Add(chkItem);
                 _collectedCheckboxItems[type].Add(chkItem);
@@ -279,8 +278,7 @@ public partial class InGameMenu : Script
 
     private void ProcessAutoRemove()
     {
-        var player = Game.Player.Character;
-        Vector3 playerPos = player.Position;
+        Vector3 playerPos = Game.Player.Character.Position;
         Vector2 p2 = new Vector2(playerPos.X, playerPos.Y);
         float thresholdSq = 15f * 15f; // 15米平方
 
@@ -321,8 +319,7 @@ public partial class InGameMenu : Script
     private void UpdateLiveAnimalBlips()
     {
         _pedsToRemove.Clear();
-        var playerPed = Game.Player.Character;
-        Vector3 playerPos = playerPed.Position;
+        Vector3 playerPos = Game.Player.Character.Position;
         
         foreach (var kvp in liveAnimalBlips)
         {
@@ -545,8 +542,7 @@ public partial class InGameMenu : Script
         // 如果没有 Waypoint 或者没找到，则找主角最近的
         if (closestBlip == null)
         {
-            var player = Game.Player.Character;
-            Vector3 playerPos = player.Position;
+            Vector3 playerPos = Game.Player.Character.Position;
             var p2 = new Vector2(playerPos.X, playerPos.Y);
             float minDistSq = 100f * 100f; // 100米平方
 
