@@ -610,9 +610,9 @@ public partial class InGameMenu : Script
 
     private void RefreshBlipDisplay()
     {
-        foreach (var kvp in activeBlips.Values)
+        foreach (var blips in activeBlips.Values)
         {
-            foreach (var b in kvp)
+            foreach (var b in blips)
             {
                 if (b.Exists())
                     b.IsShortRange = !_showOnMinimap;
